@@ -14,7 +14,7 @@ namespace v2c
     class Program
     {
 
-        private static ConfAUpdate.ClientUpdator uap = (ConfAUpdate.ClientUpdator)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("3D7A4B0F-0AD1-4043-9569-5CD8EFCF1FCC")));
+        private static ConfAUpdate.ClientUpdator uap = new ConfAUpdate.ClientUpdator();
 
         static private bool IsRegistered()
         {
