@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace v2c.Tests
@@ -165,6 +166,33 @@ namespace v2c.Tests
             Assert.Equal(new[] { "OK" }, answered);
             Assert.Contains(Directory.GetFiles(Path.Combine(temp, "events"), "*.log", SearchOption.AllDirectories).SelectMany(File.ReadAllLines),
                             line => line.StartsWith("param"));
+        }
+
+        [Fact]
+        public void FirstRunRegistersTheProtocolAndLetsTheBrowsersOpenIt()
+        {
+            var home = Path.Combine(temp, "home");
+            var chrome = Path.Combine(home, ".local/share/Google/Chrome/User Data/Local State");
+            var firefox = Path.Combine(home, ".config/Mozilla/Firefox/Profiles/x1.default/handlers.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(chrome));
+            Directory.CreateDirectory(Path.GetDirectoryName(firefox));
+            File.WriteAllText(chrome, "{\"profile\":{\"name\":\"a\"},\"protocol_handler\":{\"excluded_schemes\":{\"mailto\":true}}}");
+            File.WriteAllText(firefox, "{\"schemes\":{\"mailto\":{\"action\":2}}}");
+            var answered = Answer("OK");
+
+            Assert.Empty(Run(null, home));
+
+            Assert.Equal(new[] { "OK" }, answered);
+            var excluded = JObject.Parse(File.ReadAllText(chrome))["protocol_handler"]["excluded_schemes"];
+            Assert.False((bool)excluded["v2c"]);
+            Assert.True((bool)excluded["mailto"]);
+            var schemes = JObject.Parse(File.ReadAllText(firefox))["schemes"];
+            Assert.Equal(4, (int)schemes["v2c"]["action"]);
+            Assert.Equal(2, (int)schemes["mailto"]["action"]);
+            var classes = Path.Combine(home, ".mono/registry/CurrentUser/software/classes/v2c");
+            Assert.Contains(XElement.Load(Path.Combine(classes, "values.xml")).Elements(), value => (string)value.Attribute("name") == "URL Protocol");
+            Assert.Equal("\"" + Path.Combine(OutputDir, "v2c.exe") + "\" \"%1\"",
+                         XElement.Load(Path.Combine(classes, "shell/open/command/values.xml")).Elements().Single(value => (string)value.Attribute("name") == "").Value);
         }
     }
 }
