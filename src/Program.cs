@@ -252,7 +252,7 @@ namespace v2c
                 EventLog.CreateEventSource("V2Conference", "v2c");
             }
 
-            log.Source = "Check_V2C_Service";
+            log.Source = "V2Conference";
             int EventID = 8;
 
             log.WriteEntry(message, ert, EventID);

@@ -164,7 +164,7 @@ namespace v2c.Tests
 
             Assert.Empty(Run("v2c:server=localhost:" + port + "&userkey=alice"));
             Assert.Equal(new[] { "OK" }, answered);
-            Assert.Contains(Directory.GetFiles(Path.Combine(temp, "events"), "*.log", SearchOption.AllDirectories).SelectMany(File.ReadAllLines),
+            Assert.Contains(Directory.GetFiles(Path.Combine(temp, "events", "v2c"), "*.log", SearchOption.AllDirectories).SelectMany(File.ReadAllLines),
                             line => line.StartsWith("param"));
         }
 
