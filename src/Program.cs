@@ -94,7 +94,8 @@ namespace v2c
                     if (di.Exists)
                     {
                         DirectoryInfo[] profiles = di.GetDirectories("*.default", SearchOption.TopDirectoryOnly);
-                        handlerPath = profiles[0].FullName;
+                        if (profiles.Length > 0)
+                            handlerPath = profiles[0].FullName;
                     }
 
                     string handlerFilePath = handlerPath + "\\handlers.json";

@@ -193,6 +193,13 @@ namespace v2c.Tests
             Assert.Contains(XElement.Load(Path.Combine(classes, "values.xml")).Elements(), value => (string)value.Attribute("name") == "URL Protocol");
             Assert.Equal("\"" + Path.Combine(OutputDir, "v2c.exe") + "\" \"%1\"",
                          XElement.Load(Path.Combine(classes, "shell/open/command/values.xml")).Elements().Single(value => (string)value.Attribute("name") == "").Value);
+
+            // With no profile folder ending in .default the setup still ends without an error to log.
+            var release = Path.Combine(temp, "release");
+            Directory.CreateDirectory(Path.Combine(release, ".config/Mozilla/Firefox/Profiles/x2.default-release"));
+            Answer("OK");
+            Run(null, release);
+            Assert.False(Directory.Exists(Path.Combine(temp, "events")));
         }
     }
 }
