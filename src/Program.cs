@@ -283,6 +283,8 @@ namespace v2c
                             StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.Default);
                             string resultData;
                             resultData = reader.ReadToEnd();
+                            reader.Close();
+                            response.Close();
 
                             XmlDocument chkXml = new XmlDocument();
 
@@ -309,7 +311,7 @@ namespace v2c
 
                                 try
                                 {
-                                    var targetData = "<iq><query xmlns=\"v2tech:conf:updateclient\" type=\"setparam\"><param name=\"Server\">" + SecurityElement.Escape(server) + "</param><param name=\"Host\">" + SecurityElement.Escape(server) + "</param><param name=\"'TunnelHost\">" + SecurityElement.Escape(server) + "</param><param name=\"TunnelPort\">" + SecurityElement.Escape(aport.Replace('/',' ').Trim()) + "</param><param name=\"Account\">" + SecurityElement.Escape(userKey) + "</param><param name=\"Key\">" + SecurityElement.Escape(key) + "</param><param name=\"ConfID\">" + SecurityElement.Escape(confNo) + "</param><param name=\"ConfKey\">" + SecurityElement.Escape(confKey) + "</param><param name=\"DisplayName\">" + SecurityElement.Escape(displayName) + "</param><param name=\"RoomType\">" + SecurityElement.Escape(roomType) + "</param> <param name=\"SSL\">" + SecurityElement.Escape(ssl) + "</param><param name=\"CtrlType\">0</param><param name=\"URL\">http://" + SecurityElement.Escape(url) + "</param><param name=\"MainURL\">http://" + SecurityElement.Escape(url) + "/index.jsp</param><param name=\"UpdateURL\">http://" + SecurityElement.Escape(url) + "/autodownload/autoupdate/autoupdate.xml</param></query></iq>";
+                                    var targetData = "<iq><query xmlns=\"v2tech:conf:updateclient\" type=\"setparam\"><param name=\"Server\">" + SecurityElement.Escape(server) + "</param><param name=\"Host\">" + SecurityElement.Escape(server) + "</param><param name=\"TunnelHost\">" + SecurityElement.Escape(server) + "</param><param name=\"TunnelPort\">" + SecurityElement.Escape(aport.Replace('/',' ').Trim()) + "</param><param name=\"Account\">" + SecurityElement.Escape(userKey) + "</param><param name=\"Key\">" + SecurityElement.Escape(key) + "</param><param name=\"ConfID\">" + SecurityElement.Escape(confNo) + "</param><param name=\"ConfKey\">" + SecurityElement.Escape(confKey) + "</param><param name=\"DisplayName\">" + SecurityElement.Escape(displayName) + "</param><param name=\"RoomType\">" + SecurityElement.Escape(roomType) + "</param> <param name=\"SSL\">" + SecurityElement.Escape(ssl) + "</param><param name=\"CtrlType\">0</param><param name=\"URL\">http://" + SecurityElement.Escape(url) + "</param><param name=\"MainURL\">http://" + SecurityElement.Escape(url) + "/index.jsp</param><param name=\"UpdateURL\">http://" + SecurityElement.Escape(url) + "/autodownload/autoupdate/autoupdate.xml</param></query></iq>";
                                     var targetConectData = "<iq><query  xmlns=\"v2tech:conf:updateclient\" type=\"Connect\"></query></iq>";
                                     uap.SendCommand(targetData);
                                     uap.SendCommand(targetConectData);
