@@ -114,16 +114,16 @@ namespace v2c
                         }
                         else
                         {
-                            Newtonsoft.Json.Linq.JObject vsObj = (Newtonsoft.Json.Linq.JObject)schemeObj["v2c"];
+                            Newtonsoft.Json.Linq.JObject v2cObj = (Newtonsoft.Json.Linq.JObject)schemeObj["v2c"];
 
-                            if (vsObj["action"] == null)
+                            if (v2cObj["action"] == null)
                             {
-                                vsObj.Add("action", 4);
+                                v2cObj.Add("action", 4);
                             }
                             else
                             {
-                                vsObj.Remove("action");
-                                vsObj.Add("action", 4);
+                                v2cObj.Remove("action");
+                                v2cObj.Add("action", 4);
                             }
                         }
 
@@ -140,10 +140,10 @@ namespace v2c
                 }
                 else
                 {
-                    string ocxPath = localPath + pkgPath + "\\Local State";
-                    FileInfo ocxFi = new FileInfo(ocxPath);
+                    string localStatePath = localPath + pkgPath + "\\Local State";
+                    FileInfo localStateFi = new FileInfo(localStatePath);
 
-                    if (ocxFi.Exists)
+                    if (localStateFi.Exists)
                     {
                         string json = File.ReadAllText(localPath + pkgPath + "\\Local State");
                         try
@@ -165,11 +165,11 @@ namespace v2c
                             }
                             else
                             {
-                                Newtonsoft.Json.Linq.JObject prehandObj = (Newtonsoft.Json.Linq.JObject)obj["protocol_handler"];
+                                Newtonsoft.Json.Linq.JObject protocolHandlerObj = (Newtonsoft.Json.Linq.JObject)obj["protocol_handler"];
 
-                                if (prehandObj["excluded_schemes"] == null)
+                                if (protocolHandlerObj["excluded_schemes"] == null)
                                 {
-                                    prehandObj.Add(new Newtonsoft.Json.Linq.JProperty("excluded_schemes",
+                                    protocolHandlerObj.Add(new Newtonsoft.Json.Linq.JProperty("excluded_schemes",
                                                                 new Newtonsoft.Json.Linq.JObject(
                                                                     new Newtonsoft.Json.Linq.JProperty("v2c", false))
                                                                 )
@@ -177,7 +177,7 @@ namespace v2c
                                 }
                                 else
                                 {
-                                    Newtonsoft.Json.Linq.JObject exclObj = (Newtonsoft.Json.Linq.JObject)prehandObj["excluded_schemes"];
+                                    Newtonsoft.Json.Linq.JObject exclObj = (Newtonsoft.Json.Linq.JObject)protocolHandlerObj["excluded_schemes"];
 
                                     if (exclObj["v2c"] == null)
                                     {
