@@ -103,7 +103,7 @@ namespace v2c
 
                     if (fi.Exists)
                     {
-                        string json = File.ReadAllText(handlerPath + "\\handlers.json");
+                        string json = File.ReadAllText(handlerFilePath);
                         Newtonsoft.Json.Linq.JObject obj = Newtonsoft.Json.Linq.JObject.Parse(json);
 
                         Newtonsoft.Json.Linq.JObject schemeObj = (Newtonsoft.Json.Linq.JObject)obj["schemes"];
@@ -127,7 +127,7 @@ namespace v2c
                             }
                         }
 
-                        using (StreamWriter sw = new StreamWriter(handlerPath + "\\handlers.json", false))
+                        using (StreamWriter sw = new StreamWriter(handlerFilePath, false))
                         {
                             sw.WriteLine(obj.ToString());
                             sw.Close();
@@ -145,7 +145,7 @@ namespace v2c
 
                     if (localStateFi.Exists)
                     {
-                        string json = File.ReadAllText(localPath + pkgPath + "\\Local State");
+                        string json = File.ReadAllText(localStatePath);
                         try
                         {
                             Newtonsoft.Json.Linq.JObject obj = Newtonsoft.Json.Linq.JObject.Parse(json);
@@ -192,7 +192,7 @@ namespace v2c
 
                             }
 
-                            using (StreamWriter sw = new StreamWriter(localPath + pkgPath + "\\Local State", false))
+                            using (StreamWriter sw = new StreamWriter(localStatePath, false))
                             {
                                 sw.WriteLine(obj.ToString());
                                 sw.Close();
