@@ -14,7 +14,7 @@ namespace v2c
     class Program
     {
 
-        private static ConfAUpdate.ClientUpdator uap = new ConfAUpdate.ClientUpdator();
+        private static ConfAUpdate.ClientUpdator clientUpdator = new ConfAUpdate.ClientUpdator();
 
         static private bool IsRegistered()
         {
@@ -312,9 +312,9 @@ namespace v2c
                                 try
                                 {
                                     var targetData = "<iq><query xmlns=\"v2tech:conf:updateclient\" type=\"setparam\"><param name=\"Server\">" + SecurityElement.Escape(server) + "</param><param name=\"Host\">" + SecurityElement.Escape(server) + "</param><param name=\"TunnelHost\">" + SecurityElement.Escape(server) + "</param><param name=\"TunnelPort\">" + SecurityElement.Escape(aport.Replace('/',' ').Trim()) + "</param><param name=\"Account\">" + SecurityElement.Escape(userKey) + "</param><param name=\"Key\">" + SecurityElement.Escape(key) + "</param><param name=\"ConfID\">" + SecurityElement.Escape(confNo) + "</param><param name=\"ConfKey\">" + SecurityElement.Escape(confKey) + "</param><param name=\"DisplayName\">" + SecurityElement.Escape(displayName) + "</param><param name=\"RoomType\">" + SecurityElement.Escape(roomType) + "</param> <param name=\"SSL\">" + SecurityElement.Escape(ssl) + "</param><param name=\"CtrlType\">0</param><param name=\"URL\">http://" + SecurityElement.Escape(url) + "</param><param name=\"MainURL\">http://" + SecurityElement.Escape(url) + "/index.jsp</param><param name=\"UpdateURL\">http://" + SecurityElement.Escape(url) + "/autodownload/autoupdate/autoupdate.xml</param></query></iq>";
-                                    var targetConectData = "<iq><query  xmlns=\"v2tech:conf:updateclient\" type=\"Connect\"></query></iq>";
-                                    uap.SendCommand(targetData);
-                                    uap.SendCommand(targetConectData);
+                                    var targetConnectData = "<iq><query  xmlns=\"v2tech:conf:updateclient\" type=\"Connect\"></query></iq>";
+                                    clientUpdator.SendCommand(targetData);
+                                    clientUpdator.SendCommand(targetConnectData);
                                 }
                                 catch(Exception ex)
                                 {
