@@ -246,7 +246,7 @@ namespace v2c
 
         static private void WriteEventLogEntry(string message, EventLogEntryType ert)
         {
-            System.Diagnostics.EventLog log = new System.Diagnostics.EventLog();
+            EventLog log = new EventLog();
 
             if (!EventLog.SourceExists("V2Conference"))
             {
@@ -281,8 +281,7 @@ namespace v2c
                             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://" + server + "/ConfService.asmx/chkHandler");
                             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                             StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.Default);
-                            string resultData;
-                            resultData = reader.ReadToEnd();
+                            string resultData = reader.ReadToEnd();
                             reader.Close();
                             response.Close();
 
