@@ -244,7 +244,7 @@ namespace v2c
             return ret;
         }
 
-        static private void WriteEventLogEntry(string message, EventLogEntryType ert)
+        static private void WriteEventLogEntry(string message, EventLogEntryType entryType)
         {
             EventLog log = new EventLog();
 
@@ -256,7 +256,7 @@ namespace v2c
             log.Source = "V2Conference";
             int EventID = 8;
 
-            log.WriteEntry(message, ert, EventID);
+            log.WriteEntry(message, entryType, EventID);
 
             log.Close();
         }
