@@ -7,7 +7,6 @@ using System.Net;
 using System.Xml;
 using System.IO;
 using System.Security;
-using System.Runtime.InteropServices;
 
 namespace v2c
 {
